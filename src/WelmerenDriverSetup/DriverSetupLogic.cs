@@ -6,6 +6,7 @@ using ZaldeFen.Core;
 namespace WelmerenDriverSetup
 {
     // What the receiver list and the window say, and which buttons may be pressed. No UI and no Windows service is touched here.
+    public enum ReceiverDriverState { NoDriver, TvDriver, NeedsRestart, Ready, Error }
     public sealed class ReceiverRow
     {
         public ReceiverRow(string id, string name, ReceiverDriverState state, string service, int errorCode)

@@ -32,7 +32,7 @@ namespace WelmerenDriverSetup
                 agentStopped = StopAgent(Step);
                 Step("Installing Microsoft's WinUSB driver (this can take up to two minutes)...");
                 var exit = ReceiverDriverRepair.Run();
-                // Null outcomes are treated as an empty list, and outcomes without a "result"
+                // Null outcomes are treated as an empty list, and outcomes without a "Result"
                 // string are dropped.
                 var results = (ReceiverDriverRepair.LastOutcomes ?? new List<object>()).Select(ResultOf).Where(r => r.Length > 0).ToArray();
                 log.Add("repair exit " + exit + ", state " + ReceiverDriverRepair.LastState);
@@ -52,8 +52,8 @@ namespace WelmerenDriverSetup
                 if (agentStopped == true) StartAgent(Step);
             }
         }
-        // The result word is read from an outcome's "result" property.
-        static string ResultOf(object outcome) => outcome.GetType().GetProperty("result")?.GetValue(outcome) as string ?? "";
+        // The result word is read from an outcome's "Result" property, as ReceiverDriverRepair.Run names it.
+        static string ResultOf(object outcome) => outcome.GetType().GetProperty("Result")?.GetValue(outcome) as string ?? "";
         /// <summary>
         /// A stop that takes longer than 30 seconds still returns true, so the finally block in Run
         /// will try to start the service again.
