@@ -60,12 +60,12 @@ namespace WelmerenDriverSetup
         // "RTL2832U receiver (0BDA:2838), interface 0": VID/PID only, never a serial number
         public static string Name(string id)
         {
-            var value = ReceiverDriverPolicy.HardwareKey(id) ?? "";
+            var key = ReceiverDriverPolicy.HardwareKey(id) ?? "";
             // The first four characters of the hardware key are shown as the PID; a key shorter
             // than four gives "?", so an unknown id becomes "RTL2832U receiver (0BDA:?)".
-            var pid = value.Length >= 4 ? value.Substring(0, 4) : "?";
+            var pid = key.Length >= 4 ? key.Substring(0, 4) : "?";
             // A key ending in ":0" adds ", interface 0".
-            return "RTL2832U receiver (0BDA:" + pid + ")" + (value.EndsWith(":0", StringComparison.Ordinal) ? ", interface 0" : "");
+            return "RTL2832U receiver (0BDA:" + pid + ")" + (key.EndsWith(":0", StringComparison.Ordinal) ? ", interface 0" : "");
         }
         // Only a driver being REPLACED needs consent. A missing driver is a neutral question.
         public static bool NeedsTvConsent(IEnumerable<ReceiverDriverTarget> plan) =>

@@ -28,9 +28,9 @@ static class ReceiverDriverRepair
         var target = ReceiverDevices.Read().FirstOrDefault(d => ReceiverDriverPolicy.HardwareKey(d.Id) == key);
         var restart = target is null ? "not-found" : TvTunerDriverRemoval.Restart(target.Id, composite);
         var deadline = DateTime.UtcNow + HoldTime;
-        // absent ends up true only if the last poll saw at least one device and every device was
+        // onWinUsb ends up true only if the last poll saw at least one device and every device was
         // on WinUSB with error code 0.
-        var wrong = ""; var absent = false;
+        var wrong = ""; var onWinUsb = false;
         while (true)
         {
             var now = ReceiverDevices.Read().Where(d => ReceiverDriverPolicy.HardwareKey(d.Id) == key).ToArray();
@@ -38,7 +38,7 @@ static class ReceiverDriverRepair
             // Stops at the first poll that sees a wrong driver, even before the hold ends; that
             // service name is what the report records as held.
             if (bad is not null) { wrong = bad.Service; break; }
-            absent = now.Length > 0 && now.All(d => d.ErrorCode == 0 && d.Service.Equals("WinUSB", StringComparison.OrdinalIgnoreCase));
+            onWinUsb = now.Length > 0 && now.All(d => d.ErrorCode == 0 && d.Service.Equals("WinUSB", StringComparison.OrdinalIgnoreCase));
             if (DateTime.UtcNow >= deadline) break;
             // Polls every 3 seconds, so a 90 second hold takes about 30 reads of the device tree.
             Thread.Sleep(3000);
@@ -66,7 +66,7 @@ static class ReceiverDriverRepair
         }
         // Stable only if the last poll found every device on WinUSB; an empty tree is reported as
         // absent-or-error.
-        return (absent, restart, absent ? "WinUSB" : "absent-or-error", new List<object>());
+        return (onWinUsb, restart, onWinUsb ? "WinUSB" : "absent-or-error", new List<object>());
     }
 
     static bool AnyNeedsRestart(string key) => ReceiverDevices.Read().Where(d => ReceiverDriverPolicy.HardwareKey(d.Id) == key).Any(d => TvTunerDriverRemoval.NeedsRestart(d.Id));
