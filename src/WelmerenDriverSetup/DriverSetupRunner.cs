@@ -71,7 +71,7 @@ namespace WelmerenDriverSetup
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 return true;
             }
-            catch (System.InvalidOperationException) { return null; }
+            catch (InvalidOperationException) { return null; }
             catch (System.ServiceProcess.TimeoutException) { return true; }
         }
         /// <summary>
@@ -87,7 +87,7 @@ namespace WelmerenDriverSetup
                 sc.Start();
                 sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
-            catch (System.InvalidOperationException) { }
+            catch (InvalidOperationException) { }
             catch (System.ServiceProcess.TimeoutException) { }
         }
         /// <summary>
@@ -129,7 +129,7 @@ namespace WelmerenDriverSetup
                 using var sc = new ServiceController(DriverSetupLogic.AgentServiceName);
                 o.WriteLine("service " + DriverSetupLogic.AgentServiceName + ": " + sc.Status + " (not touched)");
             }
-            catch (System.InvalidOperationException) { o.WriteLine("service " + DriverSetupLogic.AgentServiceName + ": not installed"); }
+            catch (InvalidOperationException) { o.WriteLine("service " + DriverSetupLogic.AgentServiceName + ": not installed"); }
             o.WriteLine(fail == 0 ? "SELF-TEST PASS" : "SELF-TEST FAIL");
             return fail;
         }

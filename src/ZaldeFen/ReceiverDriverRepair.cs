@@ -139,13 +139,12 @@ static class ReceiverDriverRepair
                 catch (System.ComponentModel.Win32Exception pe) when (PolicyBlock.IsPolicyError(pe.NativeErrorCode))
                 {
                     state = "attention-required";
-                    outcomes.Add(new { target.Pid, target.Composite, Result = "blocked_by_policy", Stage = "wdi-simple.exe", pe.NativeErrorCode });
+                    outcomes.Add(new { target.Pid, target.Composite, Result = PolicyBlock.Code, Stage = "wdi-simple.exe", pe.NativeErrorCode });
                     // The break stops the remaining targets as well, since a policy block would
                     // refuse them all the same way.
                     break;
                 }
-                var started = process ?? throw new IOException("Driver helper did not start.");
-                using var guard = started;
+                using var started = process ?? throw new IOException("Driver helper did not start.");
                 void capture(object? _, DataReceivedEventArgs e)
                 {
                     if (e.Data is null) return;
@@ -179,14 +178,14 @@ static class ReceiverDriverRepair
                 if (policyOut is not null)
                 {
                     state = "attention-required";
-                    outcomes.Add(new { target.Pid, target.Composite, fresh.ReplacedService, Result = "blocked_by_policy", BlockedFile = policyOut, started.ExitCode, Output = snapshot() });
+                    outcomes.Add(new { target.Pid, target.Composite, fresh.ReplacedService, Result = PolicyBlock.Code, BlockedFile = policyOut, started.ExitCode, Output = snapshot() });
                     break;
                 }
 
                 bool ready = false;
                 // This key has the same form as ReceiverDriverPolicy.HardwareKey, for example
                 // "2838:0" for interface 0 or "2838:whole".
-                var key = (target.Pid + (target.Composite ? ":0" : ":whole"));
+                var key = target.Pid + (target.Composite ? ":0" : ":whole");
                 // Waits at most 10 × 500 ms = 5 s for the device to show up on WinUSB. A non-zero
                 // exit code stops the waiting at once.
                 for (int attempt = 0; attempt < 10; attempt++)
@@ -196,7 +195,7 @@ static class ReceiverDriverRepair
                         .ToArray();
                     ready = now.Length > 0 && now.All(d => d.ErrorCode == 0 && d.Service.Equals("WinUSB", StringComparison.OrdinalIgnoreCase));
                     if (ready || started.ExitCode != 0) break;
-                    System.Threading.Thread.Sleep(500); // PnP enumeration is asynchronous.
+                    Thread.Sleep(500); // PnP enumeration is asynchronous.
                 }
                 // The exit code is the helper's account; only the device tree is truth.
                 if (!ready || started.ExitCode != 0) state = "attention-required";
@@ -221,9 +220,9 @@ static class ReceiverDriverRepair
             if (!Directory.Exists(AppPaths.AgentData)) Directory.CreateDirectory(AppPaths.AgentData);
             // The report is not written through a reparse point; the tool exits 1 instead.
             if ((File.GetAttributes(AppPaths.AgentData) & FileAttributes.ReparsePoint) != 0) return 1;
-                LastState = state; LastOutcomes = outcomes; LastRemovedPackages = removedPackages;
-                AtomicJsonFile.Write(AppPaths.ReceiverDriverRepairReport, SerializeReport(new { GeneratedAtUtc = DateTimeOffset.UtcNow, State = state, Automatic = identity.IsSystem, Elevated = elevated, Session = Process.GetCurrentProcess().SessionId, Targets = outcomes, RemovedPackages = removedPackages }));
-            }
+            LastState = state; LastOutcomes = outcomes; LastRemovedPackages = removedPackages;
+            AtomicJsonFile.Write(AppPaths.ReceiverDriverRepairReport, SerializeReport(new { GeneratedAtUtc = DateTimeOffset.UtcNow, State = state, Automatic = identity.IsSystem, Elevated = elevated, Session = Process.GetCurrentProcess().SessionId, Targets = outcomes, RemovedPackages = removedPackages }));
+        }
         catch { return 1; }
         return 0;
     }
