@@ -10,9 +10,6 @@ static class AppPaths
 {
     static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-    /// <summary>
-    /// The XML doc above names WelmeRen, but this code uses the WelmeRen folder under ProgramData.
-    /// </summary>
     public static string AgentData => Path.Combine(CommonData, "WelmeRen");
 
     public static string ReceiverDriverRepairReport => Path.Combine(AgentData, "receiver-driver-repair.json");
